@@ -1,0 +1,9 @@
+namespace Explorer.Model
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class Utils
+	{
+	}
+}
