@@ -25,9 +25,9 @@ namespace Explorer.Engine
 			{
 				try
 				{
-					// Opened untracked; a missing or unreadable archive falls back to an empty
+					// A missing or unreadable archive falls back to an empty
 					// in-memory one, so the object always has a ZipFile.
-					_base = new ZipFile(Path.GetFullPath(fileName), ZipFile.OpenMode.Untracked);
+					_base = new ZipFile(Path.GetFullPath(fileName));
 				}
 				catch
 				{

@@ -4,6 +4,7 @@ namespace Quest.Graph2D {
   using System.Collections;
 
   using Quest;
+  using System.Configuration;
 
   #region Class Relaxer
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Drawing;
+using Structure.Graph2D.IO;
 using Structure.Graph2D.yWorks;
 
 namespace Structure.Graph2D.GML {
@@ -20,7 +21,7 @@ namespace Structure.Graph2D.GML {
     /// <param name="fileName">The output file name
     /// </param>
     public Writer (string fileName) 
-      : this (new FileStream (fileName, FileMode.Create, FileAccess.Write)) { }
+      : this (new System.IO.FileStream (fileName, FileMode.Create, FileAccess.Write)) { }
 		public Writer(Stream stream) {
 
       // The writer opens the outer "graph [" block, and Close writes the matching "]".
@@ -75,7 +76,7 @@ namespace Structure.Graph2D.GML {
       if (edge.SmoothBends) {
         this._writer.WriteLine("smoothBends 1");
 			}
-      if (edge.Style != EdgeStyle.Line) {
+      if (edge.Style != EdgeStyle.Normal) {
         this._writer.WriteLine("style \"{0}\"", Constants.Encode(edge.Style));
 			}
       this._writer.WriteLine("fill \"{0}\"", Constants.Encode(edge.Color));

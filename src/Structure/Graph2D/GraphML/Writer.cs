@@ -22,7 +22,7 @@ namespace Structure.Graph2D.GraphML
 		private int _edgeId = 0;
 
 		public Writer(string fileName)
-			: this(new FileStream(fileName, FileMode.Create, FileAccess.Write))
+			: this(new System.IO.FileStream(fileName, FileMode.Create, FileAccess.Write))
 		{
 		}
 

@@ -9,8 +9,8 @@ namespace Structure.Graph2D.IO
 		/// Reader callback: each node added returns the INode that later edges use as their source
 		/// or target.
 		/// </summary>
-		INode Add(Quest.Graph2D.Node item);
-		IEdge Add(Quest.Graph2D.Edge item, INode source, INode target);
+		INode Add(Node item);
+		IEdge Add(Edge item, INode source, INode target);
 
 		#endregion
 	}

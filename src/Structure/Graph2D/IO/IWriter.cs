@@ -7,8 +7,8 @@ namespace Structure.Graph2D.IO
 	{
 		#region Interface
 
-		void Write(Quest.Graph2D.Node item);
-		void Write(Quest.Graph2D.Edge item);
+		void Write(Node item);
+		void Write(Edge item);
 		/// <summary>
 		/// Close ends output; Dispose comes from IDisposable.
 		/// </summary>

@@ -17,7 +17,7 @@ namespace Structure.Graph2D.Prolog
 		private List<string> _predicates = new List<string>();
 
 		public Writer(string fileName)
-			: this(new FileStream(fileName, FileMode.Create, FileAccess.Write))
+			: this(new System.IO.FileStream(fileName, FileMode.Create, FileAccess.Write))
 		{
 		}
 
