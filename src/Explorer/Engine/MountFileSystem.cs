@@ -31,7 +31,7 @@ namespace Explorer.Engine
         public MountFileSystem(IFileSystem fileSystem)
         {
             _baseMount = new RootMountPoint();
-            _backbone = new BackboneFileSystem();
+            _backbone = new BackboneFileSystem('A');
             _baseMount.FileSystem = fileSystem;
         }
 
@@ -42,7 +42,7 @@ namespace Explorer.Engine
         public MountFileSystem(char drive)
         {
             _baseMount = new RootMountPoint();
-            _backbone = new BackboneFileSystem();
+            _backbone = new BackboneFileSystem(drive);
             _backbone.AddRef();
             _baseMount.FileSystem = _backbone;
         }
@@ -213,12 +213,12 @@ namespace Explorer.Engine
 
         private class BackboneFileSystem : TreeMappedFileSystem
         {
-            public BackboneFileSystem() : base('A') { }
+            public BackboneFileSystem(char drive) : base(drive) { }
 
             public string AddFolder(string folder)
             {
                 // The mount root's drive letter is replaced by the backbone's own letter, keeping
-                // the rest, so "C:\a\" becomes "A:\a\".
+                // the rest, so "C:\a\" becomes "M:\a\" on drive M.
                 string path = Drive + folder.Substring(1);
                 RegisterFolder(path);
                 return path;
@@ -592,7 +592,9 @@ namespace Explorer.Engine
             private Entry GetWritableParentInfo(string entryName)
             {
                 //Возвращает каталог по имени дочернего для него файла или папки
-                return GetWritableInfo(Path.GetDirectoryName(entryName));
+                string path, name;
+                Tools.Split(entryName, out path, out name);
+                return GetWritableInfo(Tools.FolderNameToFileName(path));
             }
 
             /// <summary>
@@ -682,7 +684,7 @@ namespace Explorer.Engine
             /// <summary>
             /// A name that is not found gives a null name and a null container, not an exception.
             /// </summary>
-            public string GetBaseFileName(string fileName, out IRawFileSystem container)
+            public virtual string GetBaseFileName(string fileName, out IRawFileSystem container)
             {
                 Entry entry = GetInfo(fileName);
                 if (entry == null)
@@ -780,6 +782,11 @@ namespace Explorer.Engine
             public override Stream OpenFile(string fileName, FileMode mode, FileAccess access, FileShare share)
             {
                 return FileSystem.OpenFile(fileName, mode, access, share);
+            }
+
+            public override string GetBaseFileName(string fileName, out IRawFileSystem container)
+            {
+                return FileSystem.GetBaseFileName(fileName, out container);
             }
             #endregion
 

@@ -52,6 +52,8 @@ namespace Explorer.Engine
         private static string GetPath(string fullName)
         {
             if (string.IsNullOrEmpty(fullName)) return "";
+            // Entries keep backslash paths, also where the system separator is '/'.
+            fullName = fullName.Replace(System.IO.Path.DirectorySeparatorChar, '\\');
             // drive root path
             if (fullName.EndsWith(":\\")) return "";
 

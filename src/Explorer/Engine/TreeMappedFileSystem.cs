@@ -240,9 +240,9 @@ namespace Explorer.Engine
         /// </summary>
         public sealed override Entry GetInfo(string entryName)
         {
-            entryName = OuterToInner(entryName);
             if (string.IsNullOrEmpty(entryName))
                 return null; //Каталог "над" корнем
+            entryName = OuterToInner(entryName);
             if (entryName.EndsWith("/"))
                 return GetFolderInfo(entryName, true);
 
