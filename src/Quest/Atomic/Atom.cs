@@ -513,7 +513,7 @@ namespace Quest.Atomic
                                 {
                                     if (pBinder != null)
                                     {
-                                        pBinder.Bind(o, field, Convert.ToInt32(value));
+                                        pBinder.Bind(o, field, Convert.ToInt32(value.ToString()));
                                     }
                                 }
                                 else

@@ -430,6 +430,7 @@ namespace Quest.Atomic.Graph2D
 				{
 					// A clone, so later changes to the caller's template are not seen.
 					NodeTemplate tmp = (NodeTemplate)value.Clone();
+					tmp.Builder = this;
 					tmp.SetFactory(factory);
 					this.NodeTemplates[factory] = tmp;
 				}

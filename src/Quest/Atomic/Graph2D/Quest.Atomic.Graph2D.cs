@@ -41,7 +41,7 @@ namespace Quest.Atomic.Graph2D
 			}
 			foreach(FieldInfo field in AtomInfo.GetFields(Data, AtomInfo.FieldFlags.Editable))
 			{
-				if(Quest.Graph2D.Node.Contains((string)field.GetValue(Data), filterExpression))
+				if(Quest.Graph2D.Node.Contains(Convert.ToString(field.GetValue(Data)), filterExpression))
 				{
 					return true;
 				}
