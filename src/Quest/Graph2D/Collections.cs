@@ -111,6 +111,9 @@ namespace Quest.Graph2D
 			{
 				Unlink(this[index]);
 				base.RemoveAt(index);
+				// The nodes after the removed one move down a slot and are linked again there.
+				for (int i = index; i < Count; i++)
+					Link(this[i], i);
 				Changed();
 			}
 		}

@@ -272,7 +272,7 @@ namespace Quest.Graph2D {
       u.Angle += angleCorrection;
 
       // Strength grows with the share of the even spacing still to be corrected.
-      float strength = rotationForce * (float)Math.Abs(NormalizedAngle(angleCorrection) / (2d * correctAngle));
+      float strength = rotationForce * (float)Math.Abs(angleCorrection / (2d * correctAngle));
 
       double meanRadius = ((u.Radius + v.Radius) / 2);
 
