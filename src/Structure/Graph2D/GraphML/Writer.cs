@@ -147,7 +147,8 @@ namespace Structure.Graph2D.GraphML
 			{
 				WriteStartElement("y:EdgeLabel",
 					"alignment", "center",
-					"backgroundColor", Constants.Encode(edge.BackgroundColor),
+					edge.BackgroundColor.IsEmpty ? "hasBackgroundColor" : "backgroundColor",
+					edge.BackgroundColor.IsEmpty ? "false" : Constants.Encode(edge.BackgroundColor),
 					"fontFamily", edge.Font.Name,
 					"fontSize", Constants.EncodeFontSize(edge.Font).ToString(NumberFormatInfo.InvariantInfo),
 					"fontStyle", "plain",

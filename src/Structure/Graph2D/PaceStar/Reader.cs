@@ -233,17 +233,15 @@ namespace Structure.Graph2D.PaceStar
 				Connectors.Insert(0, connector);
 			}
 
-			private void Insert(Connector connector, string fromFigure, string toFigure)
+			/// <summary>
+			/// fromFigure and toFigure are the connector's ends in walking order.
+			/// </summary>
+			public void Insert(Connector connector, string fromFigure, string toFigure)
 			{
 				// A connector is reversed when it touches the flow's end from the far side, so
 				// FetchPoints can read each link in walking order.
 				bool reverse = connector.FromFigure == toFigure || connector.ToFigure == fromFigure;
 				Insert(connector, reverse);
-			}
-
-			public void Insert(Connector connector)
-			{
-				Insert(connector, connector.FromFigure, connector.ToFigure);
 				BindEnds();
 			}
 
@@ -253,19 +251,14 @@ namespace Structure.Graph2D.PaceStar
 				Connectors.Add(connector);
 			}
 
-			private void Add(Connector connector, string fromFigure, string toFigure)
+			public void Add(Connector connector, string fromFigure, string toFigure)
 			{
 				bool reverse = connector.FromFigure == toFigure || connector.ToFigure == fromFigure;
 				Add(connector, reverse);
-			}
-
-			public void Add(Connector connector)
-			{
-				Add(connector, connector.FromFigure, connector.ToFigure);
 				BindEnds();
 			}
 
-			private void FetchPoints(int connectorIndex, out string fromFigure, out string toFigure)
+			public void FetchPoints(int connectorIndex, out string fromFigure, out string toFigure)
 			{
 				Connector connector = Connectors[connectorIndex];
 				if (_reverseConnectors[connectorIndex])
@@ -472,13 +465,13 @@ namespace Structure.Graph2D.PaceStar
 					if (IsTerminal(outputID))
 					{
 						Flow resultFlow = new Flow(template);
-						resultFlow.Insert(outputConnector);
+						resultFlow.Insert(outputConnector, outputID, inputFigure.ID);
 						flows.Add(resultFlow);
 					}
 					else if (IsJumpPoint(outputID))
 					{
 						Flow jumpFlow = new Flow(template);
-						jumpFlow.Insert(outputConnector);
+						jumpFlow.Insert(outputConnector, outputID, inputFigure.ID);
 						SearchForOutputs(flows, _owner.GetFigure(outputID), jumpFlow);
 					}
 				}
@@ -496,13 +489,13 @@ namespace Structure.Graph2D.PaceStar
 					if (IsTerminal(outputID))
 					{
 						Flow resultFlow = new Flow();
-						resultFlow.Add(outputConnector);
+						resultFlow.Add(outputConnector, outputID, inputFigure.ID);
 						flows.Add(resultFlow);
 					}
 					else if (IsJumpPoint(outputID))
 					{
 						Flow jumpFlow = new Flow();
-						jumpFlow.Add(outputConnector);
+						jumpFlow.Add(outputConnector, outputID, inputFigure.ID);
 						SearchForOutputs(flows, _owner.GetFigure(outputID), jumpFlow);
 					}
 				}
@@ -684,10 +677,14 @@ namespace Structure.Graph2D.PaceStar
 							// Pen styles not listed here stop the whole load with an exception.
 							throw new NotImplementedException(string.Format("PenStyle {0}", flow.PenStyle));
 					}
-					// Each bend sits at the centre of the from-figure of every connector after the
-					// first, which is a jump point in the chain.
+					// Each bend sits at the centre of the from-figure, in walking order, of every
+					// connector after the first, which is a jump point in the chain.
 					for (int i = 1; i < flow.Connectors.Count; ++i)
-						edge.AddConnector(DiagramToGraph(reader.GetFigure(flow.Connectors[i].FromFigure).Bounds));
+					{
+						string jumpPoint, next;
+						flow.FetchPoints(i, out jumpPoint, out next);
+						edge.AddConnector(DiagramToGraph(reader.GetFigure(jumpPoint).Bounds));
+					}
 					reader.Add(edge, flow.FromFigure, flow.ToFigure);
 				}
 			}
