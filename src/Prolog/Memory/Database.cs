@@ -12,7 +12,7 @@ namespace Prolog.Memory
 		/// <summary>
 		/// List of special symbol characters
 		/// </summary>
-        const string SpecialSymbols="@#$%^&></+*-=\\~`:?;,";
+        const string SpecialSymbols="@#$%^&></+*-=\\~`:?;,.";
 		/// <summary>
 		/// Instance of <see cref="Operators"/> class containing operators
 		/// </summary>
@@ -43,10 +43,8 @@ namespace Prolog.Memory
                               {"dynamic"});
             Operators.Add(1100, OperatorType.xfy, new string[]
                               {";"});
-            // This name holds a trailing space, so it is stored as a different operator from a
-            // bare comma.
             Operators.Add(1000, OperatorType.xfy, new string[]
-                              {", "});
+                              {","});
             Operators.Add(900, OperatorType.fy, new string[]
                               {@"\+", "not"});
             Operators.Add(700, OperatorType.xfx, new string[]

@@ -9,6 +9,7 @@ namespace System.Diagnostics
 	        // Only stderr is redirected; reading it fully before WaitForExit stops the child
 	        // blocking on a full pipe.
 	        p.StartInfo.RedirectStandardError = true;
+	        p.StartInfo.UseShellExecute = false;
 	
                 p.Start();
                 var result = p.StandardError.ReadToEnd();

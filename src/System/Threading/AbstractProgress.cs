@@ -269,7 +269,7 @@ namespace System.Threading
 				value += item.Progress;
 			// The total is built from the children's Progress values, so any value passed to Step
 			// is ignored.
-			return base.Step(_parentMin + value);
+			return base.Step(value);
 		}
 		
 		public override void Open(ulong min, ulong max)
