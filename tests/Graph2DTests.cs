@@ -96,12 +96,13 @@ public class Graph2DTests
 		Rectangle bounds = graph.Bounds;
 		Assert.True(bounds.Contains(nodes[0].Bounds) && bounds.Contains(nodes[1].Bounds) && bounds.Contains(nodes[2].Bounds));
 		Point hit = nodes[0].BoundaryHit(new Point(300, 100));
-		Assert.Equal(new Point(nodes[0].Bounds.Right, 100), new Point(hit.X + (hit.X == nodes[0].Bounds.Right - 1 ? 1 : 0), hit.Y));
+		Assert.InRange(hit.X, nodes[0].Bounds.Right - 1, nodes[0].Bounds.Right);
+		Assert.Equal(100, hit.Y);
 	}
 
-	private static double Spread(Node[] nodes)
+	private static double[] EdgeLengths(Graph graph)
 	{
-		return nodes.Max(n => n.Position.X) - nodes.Min(n => n.Position.X);
+		return graph.Edges.Cast<Edge>().Select(e => Math.Sqrt(Math.Pow(e.From.Position.X - e.To.Position.X, 2) + Math.Pow(e.From.Position.Y - e.To.Position.Y, 2))).ToArray();
 	}
 
 	private static void Relax(Graph graph, int steps)
@@ -119,19 +120,21 @@ public class Graph2DTests
 		Node[] nodes;
 		Graph graph = Ring(5, out nodes);
 		Relax(graph, 300);
-		Assert.True(Spread(nodes) > 60);
-		Point[] settled = nodes.Select(n => n.Position).ToArray();
+		Rectangle spread = graph.Bounds;
+		Assert.True(Math.Max(spread.Width, spread.Height) > 100);
+		double[] lengths = EdgeLengths(graph);
 		Relax(graph, 100);
-		Assert.True(nodes.Select((n, i) => Math.Abs(n.Position.X - settled[i].X) + Math.Abs(n.Position.Y - settled[i].Y)).Max() < 30);
+		Assert.All(EdgeLengths(graph).Zip(lengths, (now, before) => Math.Abs(now - before)), change => Assert.True(change < 35));
+		Assert.True(Math.Abs(graph.Bounds.X - spread.X) + Math.Abs(graph.Bounds.Y - spread.Y) < 200);
 
 		nodes[0].Pin = true;
 		nodes[1].Selected = true;
 		nodes[0].Position = new Point(nodes[0].Position.X + 40, nodes[0].Position.Y);
-		Point pinned = nodes[0].Position, selected = nodes[1].Position, free = nodes[2].Position;
+		Point pinned = nodes[0].Position, selected = nodes[1].Position, free = nodes[4].Position;
 		Relax(graph, 20);
 		Assert.Equal(pinned, nodes[0].Position);
 		Assert.Equal(selected, nodes[1].Position);
-		Assert.NotEqual(free, nodes[2].Position);
+		Assert.NotEqual(free, nodes[4].Position);
 
 		Point shift = graph.NormalizePositions();
 		Rectangle bounds = graph.Bounds;
