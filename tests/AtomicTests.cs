@@ -150,7 +150,7 @@ public class AtomicTests : IDisposable
 	{
 		var db = new PeopleDatabase();
 		City paris = db.City("Paris");
-		db.Person("Ann\r\nLee".Replace("\r\n", "|"), 30, paris);
+		db.Person("Ann|Lee", 30, paris);
 		db.Person("", 40, null);
 
 		DataTable table = db.People.GetDataTable();
