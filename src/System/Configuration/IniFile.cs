@@ -36,12 +36,7 @@ namespace System.Configuration
 						continue;
 					if (line.StartsWith("[") && line.EndsWith("]"))
 					{
-						string name = line.Substring(1, line.Length - 2).Trim();
-						if (!_sections.TryGetValue(name, out section))
-						{
-							section = new NameValueCollection(StringComparer.OrdinalIgnoreCase);
-							_sections.Add(name, section);
-						}
+						section = ReadSection(line.Substring(1, line.Length - 2).Trim());
 						continue;
 					}
 					int equals = line.IndexOf('=');
