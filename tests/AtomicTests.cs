@@ -21,6 +21,7 @@ public class Person : Atom
 	public bool Active;
 	public City Home;
 	public City Work;
+	public Person Mentor;
 }
 
 public class PeopleDatabase : Database
@@ -98,6 +99,11 @@ public class AtomicTests : IDisposable
 		Assert.Null(ann.Home);
 		Assert.Same(rome, bob.Home);
 		Assert.Equal(0, paris.ID);
+
+		bob.Mentor = ann;
+		ann.Delete();
+		Assert.Same(bob, db.People[1]);
+		Assert.Null(bob.Mentor);
 	}
 
 	[Fact]
@@ -164,7 +170,7 @@ public class AtomicTests : IDisposable
 		string prefix = Path.Combine(_folder, "data");
 		db.People.Save(prefix);
 		string csv = File.ReadAllText(prefix + ".Person.csv");
-		Assert.Equal("Name,Age,Active,Home,Work,ID\r\n\"Ann\nLee\",30,False,1,,1\r\n,40,False,,,2\r\n", csv);
+		Assert.Equal("Name,Age,Active,Home,Work,Mentor,ID\r\n\"Ann\nLee\",30,False,1,,,1\r\n,40,False,,,,2\r\n", csv);
 		other.People.Load(prefix);
 		Assert.Equal(2, other.People.Count);
 		Assert.Equal("Ann|Lee", ((Person)other.People[1]).Name);
@@ -186,7 +192,7 @@ public class AtomicTests : IDisposable
 		Func<AtomInfo.FieldFlags, string[]> names = flags => AtomInfo.GetFields(typeof(Person), flags).Select(f => f.Name).ToArray();
 		Assert.Equal(new[] { "ID" }, names(AtomInfo.FieldFlags.Internal));
 		Assert.Equal(new[] { "Name", "Age", "Active" }, names(AtomInfo.FieldFlags.Editable));
-		Assert.Equal(new[] { "Home", "Work" }, names(AtomInfo.FieldFlags.Linkable));
+		Assert.Equal(new[] { "Home", "Work", "Mentor" }, names(AtomInfo.FieldFlags.Linkable));
 		Assert.Equal(new[] { "Age", "ID" }, AtomInfo.GetFields(typeof(Person), AtomInfo.FieldFlags.All, new[] { "age", "id" }).Select(f => f.Name).ToArray());
 	}
 
@@ -259,6 +265,13 @@ public class AtomicTests : IDisposable
 		Assert.Null(graph[paris]);
 		Assert.Equal(1, db.Cities.Count);
 		Assert.Null(ann.Home);
+		Assert.Empty(graph.Edges);
+
+		Person bob = db.Person("Bob", 40, null);
+		builder.Add(bob);
+		Assert.True(builder.Update(bob, typeof(Person).GetField("Mentor"), ann));
+		builder.Delete(annNode);
+		Assert.Null(bob.Mentor);
 		Assert.Empty(graph.Edges);
 	}
 }

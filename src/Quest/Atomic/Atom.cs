@@ -172,7 +172,8 @@ namespace Quest.Atomic
             }
             if(item.Owner==this)
             {
-                // Before removal, each other bound collection clears its links to this atom.
+                // Before removal, each other bound collection clears its links to this atom; the
+                // owner's own records clear theirs once it no longer owns the atom, below.
                 foreach(AtomCollection other in pBinder)
                 {
                     if(other!=this)
@@ -192,8 +193,9 @@ namespace Quest.Atomic
                     base[i-1]=x;
                 }
                 RemoveAt(Count-1);
-                item.ID=NullID;
                 item.Owner=null;
+                Delete(item);
+                item.ID=NullID;
             }
             else
             {
