@@ -112,6 +112,8 @@ public class ExplorerTests : IDisposable
 			Assert.Equal(new[] { "Z:\\a.txt" }, reader.GetFiles("Z:\\").ToArray());
 			Assert.Equal(new[] { "Z:\\sub" }, reader.GetDirectories("Z:\\").ToArray());
 			Assert.Equal(new[] { "Z:\\sub\\b.txt" }, reader.GetFiles("Z:\\sub").ToArray());
+			Assert.Throws<ArgumentOutOfRangeException>(() => reader.GetFiles("Z:"));
+			Assert.Throws<ArgumentOutOfRangeException>(() => reader.GetFiles("Z:"));
 			Assert.Equal(4, reader.GetFileInfo("Z:\\sub\\b.txt").Size);
 			Assert.True(reader.DirectoryExists("Z:\\sub"));
 			Assert.False(reader.IsFileNative("Z:\\a.txt"));

@@ -25,13 +25,14 @@ namespace Explorer.Engine
         #region Constructors
 
         /// <summary>
-        /// No AddRef is taken here. The RootMountPoint setter takes the reference on the given file
-        /// system, while _backbone holds no reference in this case.
+        /// The RootMountPoint setter takes the reference on the given file system, and the backbone
+        /// is AddRef'd once for this owner, which Close gives back.
         /// </summary>
         public MountFileSystem(IFileSystem fileSystem)
         {
             _baseMount = new RootMountPoint();
             _backbone = new BackboneFileSystem('A');
+            _backbone.AddRef();
             _baseMount.FileSystem = fileSystem;
         }
 

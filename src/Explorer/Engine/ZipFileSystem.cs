@@ -85,7 +85,7 @@ namespace Explorer.Engine
 			for (int i = 0; i < entriesCount; i++)
 			{
 				string name = CleanZipName(_base[i].Name);
-				if (name.EndsWith("/")) continue;
+				if (string.IsNullOrEmpty(name) || name.EndsWith("/")) continue;
 				int folderIndex = name.LastIndexOf("/");
 				if (folderIndex >= 0)
 				{

@@ -185,7 +185,7 @@ namespace Explorer.Model
 			if (_fileSystem == null) return new List<string>();
 
 			Entries entries = null;
-			if (ctx._getListPath == path)
+			if (ctx._getListPath == path && ctx._getListResults != null)
 			{
 				entries = ctx._getListResults;
 			}
