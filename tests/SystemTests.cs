@@ -361,5 +361,12 @@ public class SystemTests : IDisposable
 			"dynamic." + Environment.NewLine +
 			"foo('X') :- bar('X') , 'X' =.. [a,b|'T']." + Environment.NewLine +
 			"likes('Mary','wine and cheese',[a + b,c])." + Environment.NewLine, db.ToString());
+
+		var nested = new Database();
+		nested.Append(Term("=", Term("*", Term("+", Term("a"), Term("b")), Term("c")), Term("-", Term("-", Term("a"), Term("b")), Term("-", Term("c"), Term("d")))));
+		nested.Append(Term("findall", Term("x"), Term(",", Term("p"), Term("q")), List(null, Term(",", Term("a"), Term("b")))));
+		Assert.Equal(
+			"(a + b) * c = a - b - (c - d)." + Environment.NewLine +
+			"findall(x,(p , q),[(a , b)])." + Environment.NewLine, nested.ToString());
 	}
 }

@@ -190,8 +190,9 @@ namespace Prolog.Memory
         /// </summary>
         private bool NeedsQuoting(string name)
         {
-            // Atoms that look like variables are quoted so they are not read back as variables.
-            if(IsVariableName(name))
+            // The empty atom, and atoms that look like variables, are quoted so they are read back
+            // as atoms.
+            if(name.Length==0 || IsVariableName(name))
             {
                 return true;
             }
@@ -220,9 +221,9 @@ namespace Prolog.Memory
         /// </summary>
         private string NameToString(string name)
         {
-            if(NeedsQuoting(name))
+            if(NeedsQuoting(name) || name.IndexOf('\'')>=0)
             {
-                return "'"+ name +"'";
+                return "'"+ name.Replace("'", "''") +"'";
             }
             return name;
         }
@@ -259,7 +260,7 @@ namespace Prolog.Memory
             // at a tail that is not a list.
             while(true)
             {
-                sb.Append(CellToString(head[0]));
+                sb.Append(ArgumentToString(head[0], 999, true));
                 // This assumes head is a list cell with two arguments; a null head would fail at
                 // the indexer above.
                 head=head[1];
@@ -278,7 +279,7 @@ namespace Prolog.Memory
                         // A non-list tail is printed after a bar, so a list with head a and tail X
                         // comes out as [a|X].
                         sb.Append("|");
-                        sb.Append(CellToString(head));
+                        sb.Append(ArgumentToString(head, 999, true));
                         break;
                     }
                 }
@@ -310,16 +311,17 @@ namespace Prolog.Memory
             // form; all others print as name(args).
             if(item.Arity==2)
             {
-                if(Operators.IsBinary(item.Name))
+                Operator op;
+                if(Operators.IsBinary(item.Name, out op))
                 {
                     StringBuilder sbb = new StringBuilder();
-                    // Arguments are printed without parentheses, so nested operators rely on the
-                    // reader's precedence rules to parse back.
-                    sbb.Append(CellToString(item[0]));
+                    // A 'y' side of the operator type takes an argument of the same precedence
+                    // without parentheses, an 'x' side only a lower one.
+                    sbb.Append(ArgumentToString(item[0], op.Precedence, op.Type.ToString()[0]=='y'));
                     sbb.Append(" ");
                     sbb.Append(NameToString(item.Name));
                     sbb.Append(" ");
-                    sbb.Append(CellToString(item[1]));
+                    sbb.Append(ArgumentToString(item[1], op.Precedence, op.Type.ToString()[2]=='y'));
                     return sbb.ToString();
                 }
             }
@@ -332,10 +334,26 @@ namespace Prolog.Memory
                 {
                     sb.Append(",");
                 }
-                sb.Append(CellToString(item[i]));
+                sb.Append(ArgumentToString(item[i], 999, true));
             }
             sb.Append(")");
             return sb.ToString();
+        }
+
+        /// <summary>
+        /// Puts an operator term in parentheses when its precedence is above
+        /// <paramref name="precedence"/>, or equal to it where <paramref name="equal"/> is false,
+        /// so that it reads back as the same term
+        /// </summary>
+        private string ArgumentToString(ICell item, int precedence, bool equal)
+        {
+            Operator op;
+            if(item!=null && item.Arity==2 && !IsListCell(item) && Operators.IsBinary(item.Name, out op)
+                && (op.Precedence>precedence || (op.Precedence==precedence && !equal)))
+            {
+                return "(" + CellToString(item) + ")";
+            }
+            return CellToString(item);
         }
 
 		/// <summary>
