@@ -104,6 +104,11 @@ public class AtomicTests : IDisposable
 		ann.Delete();
 		Assert.Same(bob, db.People[1]);
 		Assert.Null(bob.Mentor);
+
+		var loose = new AtomCollection(typeof(City));
+		Atom first = loose.New(), second = loose.New();
+		first.Delete();
+		Assert.Same(second, loose[1]);
 	}
 
 	[Fact]
@@ -222,6 +227,8 @@ public class AtomicTests : IDisposable
 
 		var single = new PeopleGraphBuilder();
 		Assert.Equal("Paris", single.Add(paris).Label);
+		single[typeof(Person)] = new NodeTemplate("Name|Town|Home");
+		Assert.Equal("Anna|+Paris", single.Add(ann).Label);
 		Assert.Null(single.Add(new Atom()));
 	}
 

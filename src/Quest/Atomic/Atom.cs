@@ -174,12 +174,15 @@ namespace Quest.Atomic
             {
                 // Before removal, each other bound collection clears its links to this atom; the
                 // owner's own records clear theirs once it no longer owns the atom, below.
-                foreach(AtomCollection other in pBinder)
+                if(pBinder!=null)
                 {
-                    if(other!=this)
-					{
-						other.Delete(item);
-					}
+                    foreach(AtomCollection other in pBinder)
+                    {
+                        if(other!=this)
+						{
+							other.Delete(item);
+						}
+                    }
                 }
                 // Later atoms are shifted down one slot and their IDs lowered by one, keeping ID
                 // equal to position+1; links held elsewhere follow the objects, not the numbers.
@@ -732,9 +735,12 @@ namespace Quest.Atomic
             {
                 Save();
             }
-            // This runs on both paths and closes the storage. Through the DataFileName setter it
-            // then opens a NullFile.
-            DataFileName = null;
+            // Only an explicit Dispose closes the storage, which through the DataFileName setter
+            // then opens a NullFile; from the finalizer the storage ends by its own finalizer.
+            if (disposing)
+            {
+                DataFileName = null;
+            }
             disposed = true;
         }
 

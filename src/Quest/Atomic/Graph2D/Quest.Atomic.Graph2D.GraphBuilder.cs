@@ -81,7 +81,7 @@ namespace Quest.Atomic.Graph2D
 			if(!string.IsNullOrEmpty(this.NameField))
 			{
 				// NameField may list several fields separated by '|', ',' or ';'; a name field
-				// that does not exist gives a null entry.
+				// that does not exist gives a null entry, which NodeName reads as an empty part.
 				string[] split = this.NameField.Split('|', ',', ';');
 				this.pNameFieldInfo = new FieldInfo[split.Length];
 				for(int i = 0; i < split.Length; i ++)
@@ -111,7 +111,7 @@ namespace Quest.Atomic.Graph2D
 			string name = "";
 			for(int i = 0; i < this.pNameFieldInfo.Length; i ++)
 			{
-				object obj = this.pNameFieldInfo[i].GetValue(item);
+				object obj = this.pNameFieldInfo[i] == null ? null : this.pNameFieldInfo[i].GetValue(item);
 				string sub;
 				if(obj == null)
 				{
