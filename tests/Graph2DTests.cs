@@ -64,6 +64,8 @@ public class Graph2DTests
 		Graph graph = Ring(3, out nodes);
 		nodes[1].Position = new Point(160, 100);
 		nodes[2].Position = new Point(130, 150);
+		nodes[2].Layout = new NodeLayout(Color.White, Color.Empty, Color.Black);
+		nodes[2].Label = "n2|+group";
 		graph.Edges[0].Label = "edge";
 		using (var bitmap = new Bitmap(300, 250))
 		{

@@ -286,7 +286,8 @@ namespace Quest.Graph2D
 							r.Left + (r.Width - LabelWidth[i]) / 2,
 							textY);
 
-						if (pLabelGroups[i])
+						// A layout without a border draws no group line either.
+						if (pLabelGroups[i] && Layout.BorderStyle != null)
 						{
 							System.Drawing.Pen aPen = 
 								(System.Drawing.Pen)Layout.BorderStyle.Clone();
@@ -294,6 +295,7 @@ namespace Quest.Graph2D
 							aPen.Color = System.Drawing.Color.Gray;
 
 							canvas.DrawLine(aPen, r.Left, textY, r.Right, textY);
+							aPen.Dispose();
 						}
 						textY += LabelHeight;
 					}
@@ -313,7 +315,17 @@ namespace Quest.Graph2D
                     // fill.
                     canvas.DrawEllipse(aPen, r.Right - 1 - 2 * dotRadius - 1, r.Top + 1 + 1, 
                         2 * dotRadius, 2 * dotRadius);
+                    aPen.Dispose();
                 }
+
+				// The selection style is made for this paint alone.
+				if (Selected)
+				{
+					style.Font.Dispose();
+					style.TextStyle.Dispose();
+					style.BackgroundStyle.Dispose();
+					style.BorderStyle.Dispose();
+				}
 			}
 		}
 

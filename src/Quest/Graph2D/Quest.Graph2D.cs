@@ -229,6 +229,12 @@ namespace Quest.Graph2D
 						labelFormat.Alignment = StringAlignment.Center;
 						labelFormat.LineAlignment = StringAlignment.Center;
 						canvas.DrawString(this.pLabel, this.Layout.Font, this.From.Selected || this.To.Selected ? Brushes.Blue : this.Layout.TextStyle, labelHitPosition, labelFormat);
+						labelFormat.Dispose();
+					}
+					// Only the blue copy belongs to this paint.
+					if(pen != this.Layout.LineStyle)
+					{
+						pen.Dispose();
 					}
 				}
 			}

@@ -502,7 +502,12 @@ namespace Quest.Graph2D.Gui
 				// Copies are stored so that the caller can dispose or change its matrix
 				// afterwards. The inverse is computed once here and reused for every conversion
 				// from screen to graph.
+				// The replaced matrices are disposed; the old transform only after the copy, in
+				// case it is the value itself.
+				Matrix replaced = this.pTransform;
 				this.pTransform = value.Clone();
+				replaced.Dispose();
+				this.pInvertedTransform.Dispose();
 				this.pInvertedTransform = value.Clone();
 				this.pInvertedTransform.Invert();
 				// Before a graph is attached, nothing is refreshed.
@@ -532,6 +537,7 @@ namespace Quest.Graph2D.Gui
 				// by GraphCenter.
 				tr.Scale(this.pZoom, this.pZoom);
 				this.Transform = tr;
+				tr.Dispose();
 			}
 		}
 
@@ -744,10 +750,11 @@ namespace Quest.Graph2D.Gui
 			tr.Translate(offset.X,  offset.Y);
 			tr.Multiply(pTransform);
 			e.Graphics.Transform = tr;
+			tr.Dispose();
 
-            // This Pen is not disposed here.
             Pen pen = new Pen(Color.Silver);
             e.Graphics.DrawRectangle(pen, pGraph.Bounds);
+            pen.Dispose();
             // The visible viewport, converted to graph space, is passed along so that the graph
             // can limit what it draws to the visible part.
             pGraph.PaintTo(e.Graphics, ViewportRectToGraphRect(ViewportBounds));
@@ -882,9 +889,8 @@ namespace Quest.Graph2D.Gui
 			if (e.Button == System.Windows.Forms.MouseButtons.Left)
 			{
 				Point clicked = this.MouseCoordinateToGraphCoordinate(new Point(e.X, e.Y));
-				// The hit result is cast to Node. This cast requires HitTest to return a Node or
-				// null.
-				this.pPickedNode = (Node)this.HitTest(clicked.X, clicked.Y);
+				// An edge under the click counts as empty space, like no hit at all.
+				this.pPickedNode = this.HitTest(clicked.X, clicked.Y) as Node;
 				if (this.pPickedNode != null)
 				{
 					// Shift-clicking a node that is already selected only removes it from the
@@ -934,7 +940,7 @@ namespace Quest.Graph2D.Gui
 				if (e.Button == System.Windows.Forms.MouseButtons.Right)
 			{
 				Point clicked = MouseCoordinateToGraphCoordinate(new Point(e.X, e.Y));
-				Node hitt = (Node)HitTest(clicked.X, clicked.Y);
+				Node hitt = HitTest(clicked.X, clicked.Y) as Node;
 				// Right-clicking outside the current selection replaces the selection with the
 				// node that was hit, or clears it when no node was hit.
 				if (!this.SelectedNodes.Contains(hitt))
@@ -1039,7 +1045,7 @@ namespace Quest.Graph2D.Gui
 				Point clicked = ViewportCoordinateToGraphCoordinate(p);
 				// SourceNode is set before any menu item runs, so item handlers can read the node
 				// under the click. Outside the viewport, for example over a scrollbar, it is null.
-				this.pSourceNode = (Node)HitTest(clicked.X, clicked.Y);
+				this.pSourceNode = HitTest(clicked.X, clicked.Y) as Node;
 			}
 			else
 				this.pSourceNode = null;
