@@ -55,6 +55,33 @@ public class StructureTests
 		Edge back = edges.Single(e => e.SourceId == 2 && e.TargetId == 1);
 		Assert.Equal(EdgeStyle.Dashed, back.Style);
 		Assert.Equal(new[] { new Point(205, 25) }, back.Connectors);
+
+		string plain = Path.GetTempFileName();
+		File.WriteAllText(plain, "EDGE Diagram File\r\nVersion 1\r\nFigureStyle \"Note\"\r\n{\r\n\tTypeFace = \"Arial\"\r\n}\r\nFigure 1\r\n{\r\n\tStyle = \"Note\"\r\n\tText = \"x\"\r\n\tSymbol = \"rect\"\r\n\tBounds = 0, 0, 30, 30\r\n}\r\n");
+		var unsized = new Container();
+		Structure.Graph2D.PaceStar.Reader.Load(plain, unsized);
+		File.Delete(plain);
+		Assert.Equal(SystemFonts.DefaultFont.Size, unsized.Nodes.Single().Font.Size);
+
+		var unnamed = new Container();
+		new PlainReader(unnamed).Read(new Node(), new Node());
+		Assert.Equal(new[] { "1>2" }, Links(unnamed));
+	}
+
+	/// <summary>
+	/// A reader whose nodes carry no text ids, so the container numbers them.
+	/// </summary>
+	private class PlainReader : ReaderBase
+	{
+		public PlainReader(IReaderCallback visitor) : base(visitor) { }
+
+		public void Read(Node from, Node to)
+		{
+			Add(from);
+			Add(to);
+			Add(new Edge { SourceId = 1, TargetId = 2 });
+			Close();
+		}
 	}
 
 	[Fact]
@@ -74,6 +101,9 @@ public class StructureTests
 		container.WriteTo(copy);
 		Assert.Equal(Links(container), Links(copy));
 		Assert.Equal(2, copy.Nodes.Count());
+		var added = new Node();
+		container.Write(added);
+		Assert.Equal(4, added.Id);
 	}
 
 	private static string Write(Func<Stream, IWriter> create)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Structure.Graph2D.IO
 {
@@ -214,9 +215,10 @@ namespace Structure.Graph2D.IO
 
 		public override void Write(Node item)
 		{
-			// Id 0 means unassigned. With two nodes already held, the new one gets 3.
+			// Id 0 means unassigned. The new node gets one more than the highest id held, so
+			// with nodes 1 and 3 held it gets 4.
 			if (item.Id == 0)
-				item.Id = _nodes.Count + 1;
+				item.Id = _nodes.Count == 0 ? 1 : _nodes.Max(node => node.Id) + 1;
 
 			_nodes.Add(item);
 		}

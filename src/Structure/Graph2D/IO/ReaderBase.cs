@@ -70,9 +70,10 @@ namespace Structure.Graph2D.IO
 				item.Id = _ids.Map(id);
 			}
 
+			INode result = _visitor.Add(item);
+			// The number is read after the callback, which gives a node without one its number.
 			int nodeNo = item.Id;
 
-			INode result = _visitor.Add(item);
 			// A null result is stored as a placeholder so edges can still resolve, and it is
 			// passed on again as null. A number that is already present makes Add throw.
 			if (result == null)

@@ -72,8 +72,10 @@ namespace Structure.Graph2D.IO {
 
     private void Dispose(bool disposing) {
 
-      // Release all resources.
-      this.Close();
+      // Release all resources. From the finalizer the canvas, the control and the output
+      // may already be finalized, so they are left to their own finalizers.
+      if (disposing)
+        this.Close();
     }
 
     ~WriterBase() {

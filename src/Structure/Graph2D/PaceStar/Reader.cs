@@ -642,9 +642,10 @@ namespace Structure.Graph2D.PaceStar
 					node.Class = NormalizedId(fig.Style);
 					if (string.IsNullOrEmpty(fig.Text))
 						node.Shape = NodeShape.RoundRectangle;
-					// Sizes read as pixels are turned into points at 96 DPI: 16 becomes 12. A
-					// style without TYPESIZE gives size 0, which Font rejects.
-					node.Font = new Font(fig.FontName, fig.FontSize * 72 / 96);
+					// Sizes read as pixels are turned into points at 96 DPI: 16 becomes 12, and 1
+					// gives 1 rather than 0. A style without TYPESIZE gives size 0, and the node
+					// then takes the default font size, as a missing TYPEFACE takes the default font.
+					node.Font = new Font(fig.FontName, fig.FontSize > 0 ? Math.Max(fig.FontSize * 72 / 96, 1) : SystemFonts.DefaultFont.Size);
 
 					reader.Add(node, fig.ID);
 				}
