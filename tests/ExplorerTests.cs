@@ -124,6 +124,8 @@ public class ExplorerTests : IDisposable
 			Assert.Equal(zip, container);
 			Assert.Equal("sub/b.txt", containerPath);
 			Assert.Null(reader.FileSystem.GetInfo(""));
+			using (var cut = new SeekableInputStream(new MemoryStream(new byte[10]), null, 20))
+				Assert.Throws<ArgumentException>(() => cut.Seek(15, SeekOrigin.Begin));
 			Assert.Equal(EntryKind.Folder, reader.FileSystem.GetInfo("Z:\\sub\\").Kind);
 			reader.FileSystem = null;
 		}
@@ -233,6 +235,11 @@ public class ExplorerTests : IDisposable
 			Directory.CreateDirectory(target);
 			ZipFile.Extract(zip, target);
 			Assert.Equal("beta", File.ReadAllText(Path.Combine(target, "sub", "b.txt")));
+			File.WriteAllText(Path.Combine(target, "sub", "b.txt"), "stale");
+			int extracted = Directory.GetFiles(target, "*", SearchOption.AllDirectories).Length;
+			ZipFile.Extract(zip, target);
+			Assert.Equal("beta", File.ReadAllText(Path.Combine(target, "sub", "b.txt")));
+			Assert.Equal(extracted, Directory.GetFiles(target, "*", SearchOption.AllDirectories).Length);
 			using (var archive = new ZipFile(zip, FileMode.Open, FileAccess.Read))
 			{
 				string note = archive.CompressedNameToTemporaryName("sub\\Note.txt");

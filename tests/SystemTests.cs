@@ -244,6 +244,13 @@ public class SystemTests : IDisposable
 		Assert.Equal(2, Xls.LoadTable(dsn, "Copy").Rows.Count);
 		Assert.Equal(1, progress.Closed);
 		Assert.Equal(2, progress.Steps);
+		var schema = new DataTable("Wide");
+		schema.Columns.Add("Name", typeof(string));
+		schema.Columns.Add("Age", typeof(int));
+		schema.Columns.Add("Score", typeof(double));
+		using (IDataReader reader = table.CreateDataReader())
+			Xls.SaveTable(schema, reader, dsn, null);
+		Assert.Equal("Ann", Xls.LoadTable(dsn, "Wide").Rows[0]["Name"]);
 		Assert.Throws<DataException>(() => Xls.LoadTable(File("store.txt"), "People"));
 	}
 

@@ -59,10 +59,12 @@ namespace System.IO {
             set {
                 Items.Clear();
                 if (!string.IsNullOrEmpty(value)) {
-                    // Relative paths are resolved against the current directory first, and '/'
-                    // becomes '\'. A trailing separator leaves an empty last item, which counts as
-                    // a level.
-                    string FullPath = Path.GetFullPath(value).Replace("/", "\\").Replace(@"\\", @"\");
+                    // Relative paths are resolved against the current directory first, '/'
+                    // becomes '\' and doubled separators become one, all but the leading pair of
+                    // a network path such as \\server\share. A trailing separator leaves an
+                    // empty last item, which counts as a level.
+                    string FullPath = Path.GetFullPath(value).Replace("/", "\\");
+                    FullPath = FullPath.Substring(0, 1) + FullPath.Substring(1).Replace(@"\\", @"\");
                     foreach (string Item in FullPath.Split(new char[] { '\\' })) {
                         Items.Add(Item);
                     }

@@ -160,7 +160,11 @@ namespace System.IO
 				long readSize = newPosition - currentPosition;
 				if (readSize > buffer.Length)
 					readSize = buffer.Length;
-				currentPosition += Read(buffer, 0, Convert.ToInt32(readSize));
+				int read = Read(buffer, 0, Convert.ToInt32(readSize));
+				// A base stream that ends before its declared length never reaches the target.
+				if (read == 0)
+					throw new System.ArgumentException("Attempted seeking after the end of the stream");
+				currentPosition += read;
 			}
 			
 			return newPosition;

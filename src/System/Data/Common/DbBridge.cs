@@ -347,10 +347,11 @@ namespace System.Data.Common
 		}
 
 		/// <summary>
-		/// String columns with no MaxLength get the longest value found, at least 1, so the created
-		/// column is sized to the data.
+		/// String columns with no MaxLength get the longest value found, at least minLength, so the
+		/// created column is sized to the data. Rows that a reader brings are not known ahead, so
+		/// there minLength is int.MaxValue and the column is as wide as the backend allows.
 		/// </summary>
-		private void UpdateTableColumns(DataTable table)
+		private void UpdateTableColumns(DataTable table, int minLength)
 		{
 			var fixedLengthColumns = new List<DataColumn>();
 			var maxLengths = new List<int>();
@@ -361,7 +362,7 @@ namespace System.Data.Common
 					if (column.MaxLength <= 0)
 					{
 						fixedLengthColumns.Add(column);
-						maxLengths.Add(1);
+						maxLengths.Add(minLength);
 					}
 				}
 			}
@@ -409,7 +410,7 @@ namespace System.Data.Common
 			}
 			try
 			{
-				UpdateTableColumns(sourceTable);
+				UpdateTableColumns(sourceTable, hasReader ? int.MaxValue : 1);
 				var command = CreateTable(tableName, sourceTable.Columns, sourceTable.PrimaryKey);
 				try
 				{

@@ -462,15 +462,14 @@ namespace System.IO.Compression {
             private System.Collections.Generic.List<string> _compressedNames = new System.Collections.Generic.List<string>();
 
             /// <summary>
-            /// Some names not yet seen in this run already have a file on disk. This can be an
-            /// earlier entry differing only in case, or a file already in the folder. Such a name
-            /// is registered as a duplicate so it gets a generated name instead of overwriting. A
-            /// repeated identical name is not registered again and writes to the same file. Every
-            /// entry is accepted.
+            /// A name not yet seen in this run that differs only in case from an earlier entry is
+            /// registered as a duplicate, so it gets a generated name instead of overwriting that
+            /// entry's file. A file already in the folder is overwritten. A repeated identical
+            /// name is not registered again and writes to the same file. Every entry is accepted.
             /// </summary>
             public bool AddFile(string compressedName) {
                 bool duplicate = _compressedNames.Contains(compressedName);
-                if (File.Exists(Path.Combine(_folder, compressedName)) && !duplicate) {
+                if (!duplicate && _compressedNames.Exists(name => string.Equals(name, compressedName, StringComparison.OrdinalIgnoreCase))) {
                     _handle.AddDuplicateFile(compressedName);
                 }
                 if (!duplicate) {
