@@ -114,6 +114,8 @@ public class ExplorerTests : IDisposable
 			Assert.Equal(new[] { "Z:\\sub\\b.txt" }, reader.GetFiles("Z:\\sub").ToArray());
 			Assert.Throws<ArgumentOutOfRangeException>(() => reader.GetFiles("Z:"));
 			Assert.Throws<ArgumentOutOfRangeException>(() => reader.GetFiles("Z:"));
+			Assert.Throws<ArgumentOutOfRangeException>(() => reader.GetFileInfo("Z:"));
+			Assert.Throws<ArgumentOutOfRangeException>(() => reader.GetFileInfo("Z:"));
 			Assert.Equal(4, reader.GetFileInfo("Z:\\sub\\b.txt").Size);
 			Assert.True(reader.DirectoryExists("Z:\\sub"));
 			Assert.False(reader.IsFileNative("Z:\\a.txt"));

@@ -117,8 +117,11 @@ namespace Explorer.Model
 					ctx._getInfoResult.Dispose();
 					ctx._getInfoResult = null;
 				}
-				ctx._getInfoPath = path;
+				// The path is kept only once the lookup has returned, so a lookup that throws
+				// leaves nothing cached and throws again when asked again.
+				ctx._getInfoPath = null;
                 ctx._getInfoResult = _fileSystem.GetInfo(path);
+				ctx._getInfoPath = path;
 				result = ctx._getInfoResult;
 			}
             if (result == null) return null;
