@@ -190,9 +190,9 @@ namespace Prolog.Memory
         /// </summary>
         private bool NeedsQuoting(string name)
         {
-            // The empty atom, and atoms that look like variables, are quoted so they are read back
-            // as atoms.
-            if(name.Length==0 || IsVariableName(name))
+            // The empty atom, atoms holding an apostrophe and atoms that look like variables are
+            // quoted so they are read back as atoms.
+            if(name.Length==0 || name.IndexOf('\'')>=0 || IsVariableName(name))
             {
                 return true;
             }
@@ -221,7 +221,7 @@ namespace Prolog.Memory
         /// </summary>
         private string NameToString(string name)
         {
-            if(NeedsQuoting(name) || name.IndexOf('\'')>=0)
+            if(NeedsQuoting(name))
             {
                 return "'"+ name.Replace("'", "''") +"'";
             }
@@ -317,11 +317,11 @@ namespace Prolog.Memory
                     StringBuilder sbb = new StringBuilder();
                     // A 'y' side of the operator type takes an argument of the same precedence
                     // without parentheses, an 'x' side only a lower one.
-                    sbb.Append(ArgumentToString(item[0], op.Precedence, op.Type.ToString()[0]=='y'));
+                    sbb.Append(ArgumentToString(item[0], op.Precedence, op.Type==OperatorType.yfx || op.Type==OperatorType.yfy));
                     sbb.Append(" ");
                     sbb.Append(NameToString(item.Name));
                     sbb.Append(" ");
-                    sbb.Append(ArgumentToString(item[1], op.Precedence, op.Type.ToString()[2]=='y'));
+                    sbb.Append(ArgumentToString(item[1], op.Precedence, op.Type==OperatorType.xfy || op.Type==OperatorType.yfy));
                     return sbb.ToString();
                 }
             }
